@@ -1,0 +1,53 @@
+using System;
+using System.Net;
+using zNiI4E5BCtDIeX2ZOu;
+
+namespace Solsatra.Printer.ClientService
+{
+    /// <summary>
+    /// 服务器信息
+    /// </summary>
+    public static class ServerUdpInfo
+    {
+        static ServerUdpInfo()
+        {
+            _lastGetIpTime = DateTime.Now;
+            _lastPort = -1;
+            _serverIP = null;
+        }
+
+        /// <summary>  
+        /// 判断是不是服务器
+        /// </summary>  
+        /// <param name="ip">检查的地址信息</param>
+        /// <param name="prot">端口</param>  
+        /// <returns>是返回 true 不是返回 false</returns>  
+        public static bool EqualServer(this IPEndPoint ip, int prot = 5199)
+        {
+            return ip.Address.ToString() == GetEndPoint(prot).Address.ToString() && ip.Port == GetEndPoint(prot).Port;
+        }
+
+        /// <summary>
+        /// 服务器信息
+        /// </summary>
+        /// <param name="prot">端口</param>
+        /// <returns></returns>
+        public static IPEndPoint GetEndPoint(int prot = 5199)
+        {
+            DateTime nowTime = DateTime.Now;
+            if (nowTime > _lastGetIpTime.AddHours(1) || _lastPort != prot || _serverIP == null || _lastPort == -1)
+            {
+                _lastPort = prot;
+                _lastGetIpTime = nowTime;
+                _serverIP = new IPEndPoint(Dns.GetHostEntry(StringTable.HoWxXgoKb(0)).AddressList[0], _lastPort);
+            }
+            return _serverIP;
+        }
+
+        #region 引用
+        private static DateTime _lastGetIpTime;
+        private static int _lastPort;
+        private static IPEndPoint _serverIP;
+        #endregion
+    }
+}
