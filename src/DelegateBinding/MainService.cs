@@ -90,7 +90,7 @@ namespace Solsatra.Printer.ClientService
         /// <param name="model"></param>
         private void ReceiveAction(PackageModel model)
         {
-            if (model.PackageType == PackageType.TaskPackage)
+            if (model.PackageType == PackageType.TASK_PACKAGE)
             {
                 var dt = DatabaseHelper.GetDataTable(StringTable.HoWxXgoKb(610) + EscapeSql(model.TaskPackage.Key) + StringTable.HoWxXgoKb(678));
                 if (dt.Rows.Count == 1 && !string.IsNullOrEmpty(dt.Rows[0][StringTable.HoWxXgoKb(686)].ToString()))
