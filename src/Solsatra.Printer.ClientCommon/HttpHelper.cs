@@ -1,6 +1,7 @@
 using System;
 using System.Net;
 using System.Text;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace Solsatra.Printer.ClientCommon
@@ -55,7 +56,7 @@ namespace Solsatra.Printer.ClientCommon
                     return (JContainer)JToken.Parse(client.DownloadString(url));
                 }
                 client.Headers[HttpRequestHeader.ContentType] = "application/json";
-                return (JContainer)JToken.Parse(client.UploadString(url, data.ToString()));
+                return (JContainer)JToken.Parse(client.UploadString(url, data.ToString(Formatting.None)));
             }
         }
     }

@@ -19,12 +19,12 @@ namespace Solsatra.Printer.StandInServer
     /// <summary>
     /// 打印服务端的替身：显示收到的数据包（已解密），回应等待回应的包，按命令发任务或通知
     /// </summary>
-    public class StandInServer
+    public class PrintServer
     {
         /// <summary>
         /// 显示过的每一行
         /// </summary>
-        public readonly BlockingCollection<string> Shown = new BlockingCollection<string>();
+        public readonly ConcurrentQueue<string> Shown = new ConcurrentQueue<string>();
 
         private readonly string _password;
         private readonly string _dataFile;
@@ -34,12 +34,12 @@ namespace Solsatra.Printer.StandInServer
         private IPEndPoint _lastUdpClient;
 
         /// <summary>
-        /// 用法：StandInServer 密码 [数据文件]，然后输入命令：
+        /// 用法：Solsatra.Printer.StandInServer.exe 密码 [数据文件]，然后输入命令：
         /// task 任务键 打印机 [过滤条件] [格式ID]，或 notice
         /// </summary>
         public static void Main(string[] args)
         {
-            var server = new StandInServer(args[0], args.Length > 1 ? args[1] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data.json"));
+            var server = new PrintServer(args[0], args.Length > 1 ? args[1] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data.json"));
             string line;
             while ((line = Console.ReadLine()) != null)
             {
@@ -62,7 +62,7 @@ namespace Solsatra.Printer.StandInServer
             }
         }
 
-        public StandInServer(string password, string dataFile)
+        public PrintServer(string password, string dataFile)
         {
             _password = password;
             _dataFile = dataFile;
@@ -209,7 +209,7 @@ namespace Solsatra.Printer.StandInServer
         private void Show(string line)
         {
             Console.WriteLine(DateTime.Now.ToString("HH:mm:ss ") + line);
-            Shown.Add(line);
+            Shown.Enqueue(line);
         }
 
         /// <summary>
