@@ -162,7 +162,17 @@ namespace Solsatra.Printer.StandInServer
 
         private void ServeHttp(HttpListenerContext context)
         {
-            var request = context.Request;
+            using (var response = context.Response)
+            {
+                ServeHttp(context.Request, response);
+            }
+        }
+
+        /// <summary>
+        /// 登录后才能取数据行、报告任务已打印
+        /// </summary>
+        private void ServeHttp(HttpListenerRequest request, HttpListenerResponse response)
+        {
             var body = new StreamReader(request.InputStream).ReadToEnd();
             JToken answer = null;
             if (request.Url.AbsolutePath == "/api/login")
@@ -178,7 +188,7 @@ namespace Solsatra.Printer.StandInServer
             {
                 if (request.Url.AbsolutePath == "/api/rows")
                 {
-                    var rows = JArray.Parse(File.ReadAllText(_dataFile)).Where(row => request.QueryString.AllKeys.All(key => row.Type == JTokenType.Object && (string)row[key] == request.QueryString[key]));
+                    var rows = JArray.Parse(File.ReadAllText(_dataFile)).Where(row => request.QueryString.AllKeys.All(key => key == null || row.Type == JTokenType.Object && (string)row[key] == request.QueryString[key]));
                     answer = new JObject { ["Rows"] = new JArray(rows) };
                 }
                 else if (request.Url.AbsolutePath == "/api/task/printed")
@@ -187,11 +197,10 @@ namespace Solsatra.Printer.StandInServer
                 }
             }
             Show("HTTP " + request.HttpMethod + " " + request.Url + " " + body + " -> " + (answer == null ? "401" : "200"));
-            context.Response.StatusCode = answer == null ? 401 : 200;
-            using (var writer = new StreamWriter(context.Response.OutputStream))
-            {
-                writer.Write(answer);
-            }
+            response.StatusCode = answer == null ? 401 : 200;
+            var bytes = Encoding.UTF8.GetBytes(answer == null ? string.Empty : answer.ToString());
+            response.ContentLength64 = bytes.Length;
+            response.OutputStream.Write(bytes, 0, bytes.Length);
         }
 
         private PackageModel Receive(string protocol, byte[] bytes)
