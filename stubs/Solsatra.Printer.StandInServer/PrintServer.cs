@@ -87,8 +87,9 @@ namespace Solsatra.Printer.StandInServer
             Run(() =>
             {
                 var endPoint = new IPEndPoint(IPAddress.Any, 0);
-                var package = Receive("UDP", _udp.Receive(ref endPoint));
+                var bytes = _udp.Receive(ref endPoint);
                 _lastUdpClient = endPoint;
+                var package = Receive("UDP", bytes);
                 if (package.WaitAnswerType.HasValue && (package.WaitAnswerType & AnswerType.SERVER) != 0)
                 {
                     SendUdp(new PackageModel { PackageType = PackageType.ANSWER_PACKAGE, AnswerPackage = new AnswerPackage { ID = package.ID, AnswerType = AnswerType.SERVER } });
