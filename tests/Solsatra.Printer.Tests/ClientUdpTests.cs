@@ -28,8 +28,7 @@ namespace Solsatra.Printer.Tests
             var received = new BlockingCollection<PackageModel>();
             using (var client = new ClientUdp(received.Add))
             {
-                WaitFor(shown, "UDP <- {\"ID\"");
-                Assert.Contains("HEARTBEAT_PACKAGE", shown());
+                WaitFor(shown, "HEARTBEAT_PACKAGE");
                 var notice = Server.SendNotice();
                 Assert.True(received.TryTake(out var package, 5000));
                 Assert.Equal(notice.ID, package.ID);

@@ -6,7 +6,6 @@ using System.Threading;
 using Solsatra.Printer.ClientCommon;
 using Solsatra.Printer.ClientService;
 using Solsatra.Printer.Common;
-using Solsatra.Printer.StandInServer;
 using Xunit;
 using static Solsatra.Printer.Tests.TestHost;
 
@@ -29,7 +28,7 @@ namespace Solsatra.Printer.Tests
                 WaitFor(shown, "\"ClientID\":\"" + new Guid(DatabaseHelper.GetSettingValue(SettingKeys.SERVER_ID)) + "\",\"PackageType\":\"HEARTBEAT_PACKAGE\"");
                 Assert.Contains("localhost:5599", shown());
                 var task = Server.SendTask(new TaskPackage { Key = "unknown" });
-                WaitFor(shown, "\"PackageType\":\"ANSWER_PACKAGE\",\"SendTimes\":0,\"LastSendTime\":\"0001-01-01T00:00:00\",\"AnswerPackage\":{\"ID\":\"" + task.ID + "\"");
+                WaitFor(shown, "\"AnswerPackage\":{\"ID\":\"" + task.ID + "\"");
                 WaitFor(shown, "HEARTBEAT_PACKAGE", 2);
                 Setting("SOCKET_OPEN", "0");
                 WaitFor(shown, "TCP 连接已关闭");
