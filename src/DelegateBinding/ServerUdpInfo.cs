@@ -39,7 +39,7 @@ namespace Solsatra.Printer.ClientService
             {
                 _lastPort = prot;
                 _lastGetIpTime = nowTime;
-                _serverIP = new IPEndPoint(Dns.GetHostEntry(StringTable.HoWxXgoKb(0)).AddressList[0], _lastPort);
+                _serverIP = new IPEndPoint(Array.Find(Dns.GetHostEntry(StringTable.HoWxXgoKb(0)).AddressList, x => x.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork), _lastPort);
             }
             return _serverIP;
         }

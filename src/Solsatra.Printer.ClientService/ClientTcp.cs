@@ -56,7 +56,7 @@ namespace Solsatra.Printer.ClientService
                 {
                     _socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                     IPHostEntry _ipHost = Dns.GetHostEntry("localhost");
-                    _serverIP = new IPEndPoint(_ipHost.AddressList[0], 5599);
+                    _serverIP = new IPEndPoint(Array.Find(_ipHost.AddressList, x => x.AddressFamily == AddressFamily.InterNetwork), 5599);
 
                     _socket.Connect(_serverIP);
                     LogHelper.WriteInfo("Tcp已连接：", _socket.RemoteEndPoint);

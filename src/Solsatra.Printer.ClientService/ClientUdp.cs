@@ -30,7 +30,7 @@ namespace Solsatra.Printer.ClientService
 
         public static bool PortInUse(int port)
         {
-            IPEndPoint[] endPoints = IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners();
+            IPEndPoint[] endPoints = IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners().Concat(IPGlobalProperties.GetIPGlobalProperties().GetActiveUdpListeners()).ToArray();
             return endPoints.Count(x => x.Port == port) > 0;
         }
 
@@ -146,7 +146,7 @@ namespace Solsatra.Printer.ClientService
                         {
                             if (target2.AnswerPackage.AnswerType <= model.AnswerPackage.AnswerType)
                             {
-                                target2 = model;
+                                _packageQueue[_packageQueue.IndexOf(target2)] = model;
                             }
                         }
                         else

@@ -26,6 +26,11 @@ namespace Solsatra.Printer.StandInServer
         /// </summary>
         public readonly ConcurrentQueue<string> Shown = new ConcurrentQueue<string>();
 
+        /// <summary>
+        /// 为false时不回应Udp数据包
+        /// </summary>
+        public bool AnswerUdp = true;
+
         private readonly string _password;
         private readonly string _dataFile;
         private readonly HashSet<string> _tokens = new HashSet<string>();
@@ -90,7 +95,7 @@ namespace Solsatra.Printer.StandInServer
                 var bytes = _udp.Receive(ref endPoint);
                 _lastUdpClient = endPoint;
                 var package = Receive("UDP", bytes);
-                if (package.WaitAnswerType.HasValue && (package.WaitAnswerType & AnswerType.SERVER) != 0)
+                if (AnswerUdp && package.WaitAnswerType.HasValue && (package.WaitAnswerType & AnswerType.SERVER) != 0)
                 {
                     SendUdp(new PackageModel { PackageType = PackageType.ANSWER_PACKAGE, AnswerPackage = new AnswerPackage { ID = package.ID, AnswerType = AnswerType.SERVER } });
                 }

@@ -53,6 +53,7 @@ namespace Solsatra.Printer.Tests
         /// </summary>
         public static void Reset()
         {
+            Server.AnswerUdp = true;
             DatabaseHelper.GetScalar("DELETE FROM Setting WHERE Key = 'URL_TYPE'; INSERT OR REPLACE INTO Setting VALUES ('SOCKET_OPEN', '1'), ('COMPANY_NAME', 'Solsatra Ltd'), ('PASSWORD', '" + EncryptionHelper.DES("secret") + "')");
         }
 
