@@ -4,7 +4,6 @@ using System;
 using System.ComponentModel;
 using System.ServiceProcess;
 using System.Timers;
-using zNiI4E5BCtDIeX2ZOu;
 
 namespace Solsatra.Printer.ClientService
 {
@@ -41,7 +40,7 @@ namespace Solsatra.Printer.ClientService
         /// </summary>
         private void SocketRun()
         {
-            if (DatabaseHelper.GetSettingValue(StringTable.HoWxXgoKb(534)) == StringTable.HoWxXgoKb(558))
+            if (DatabaseHelper.GetSettingValue(StringTable.GetString(534)) == StringTable.GetString(558))
             {
                 OpenSocket();
 
@@ -49,7 +48,7 @@ namespace Solsatra.Printer.ClientService
                 {
                     try
                     {
-                        LoginHelper.Login(DatabaseHelper.GetSettingValue(StringTable.HoWxXgoKb(564)) + StringTable.HoWxXgoKb(584) + DatabaseHelper.GetSettingValue(StringTable.HoWxXgoKb(254)), DatabaseHelper.GetSettingValue(StringTable.HoWxXgoKb(590), null, true));
+                        LoginHelper.Login(DatabaseHelper.GetSettingValue(StringTable.GetString(564)) + StringTable.GetString(584) + DatabaseHelper.GetSettingValue(StringTable.GetString(254)), DatabaseHelper.GetSettingValue(StringTable.GetString(590), null, true));
                         _lastLogin = DateTime.Now;
                     }
                     catch (Exception ex)
@@ -92,40 +91,40 @@ namespace Solsatra.Printer.ClientService
         {
             if (model.PackageType == PackageType.TASK_PACKAGE)
             {
-                var dt = DatabaseHelper.GetDataTable(StringTable.HoWxXgoKb(610) + EscapeSql(model.TaskPackage.Key) + StringTable.HoWxXgoKb(678));
-                if (dt.Rows.Count == 1 && !string.IsNullOrEmpty(dt.Rows[0][StringTable.HoWxXgoKb(686)].ToString()))
+                var dt = DatabaseHelper.GetDataTable(StringTable.GetString(610) + EscapeSql(model.TaskPackage.Key) + StringTable.GetString(678));
+                if (dt.Rows.Count == 1 && !string.IsNullOrEmpty(dt.Rows[0][StringTable.GetString(686)].ToString()))
                 {
-                    string dataUrl = dt.Rows[0][StringTable.HoWxXgoKb(686)].ToString();
-                    string urlType = DatabaseHelper.GetSettingValue(StringTable.HoWxXgoKb(708), StringTable.HoWxXgoKb(736));
-                    if (urlType == StringTable.HoWxXgoKb(736))
-                        dataUrl = dataUrl.Replace(StringTable.HoWxXgoKb(742), StringTable.HoWxXgoKb(830));
-                    else if (urlType == StringTable.HoWxXgoKb(558))
-                        dataUrl = dataUrl.Replace(StringTable.HoWxXgoKb(742), StringTable.HoWxXgoKb(858));
-                    else if (urlType == StringTable.HoWxXgoKb(946))
-                        dataUrl = dataUrl.Replace(StringTable.HoWxXgoKb(742), StringTable.HoWxXgoKb(952));
+                    string dataUrl = dt.Rows[0][StringTable.GetString(686)].ToString();
+                    string urlType = DatabaseHelper.GetSettingValue(StringTable.GetString(708), StringTable.GetString(736));
+                    if (urlType == StringTable.GetString(736))
+                        dataUrl = dataUrl.Replace(StringTable.GetString(742), StringTable.GetString(830));
+                    else if (urlType == StringTable.GetString(558))
+                        dataUrl = dataUrl.Replace(StringTable.GetString(742), StringTable.GetString(858));
+                    else if (urlType == StringTable.GetString(946))
+                        dataUrl = dataUrl.Replace(StringTable.GetString(742), StringTable.GetString(952));
 
                     HttpHelper.Get(dataUrl + model.TaskPackage.Filter,
                         delegate(Newtonsoft.Json.Linq.JContainer y)
                         {
-                            var array = y[StringTable.HoWxXgoKb(1092)] as Newtonsoft.Json.Linq.JArray;
+                            var array = y[StringTable.GetString(1092)] as Newtonsoft.Json.Linq.JArray;
                             if (array.Count > 0)
                             {
                                 string format;
                                 if (string.IsNullOrEmpty(model.TaskPackage.FormatID))
                                 {
-                                    format = dt.Rows[0][StringTable.HoWxXgoKb(1106)].ToString();
+                                    format = dt.Rows[0][StringTable.GetString(1106)].ToString();
                                 }
                                 else
                                 {
-                                    format = DatabaseHelper.GetScalar(StringTable.HoWxXgoKb(1136) + EscapeSql(model.TaskPackage.FormatID) + StringTable.HoWxXgoKb(678)).ToString();
+                                    format = DatabaseHelper.GetScalar(StringTable.GetString(1136) + EscapeSql(model.TaskPackage.FormatID) + StringTable.GetString(678)).ToString();
                                 }
 
                                 if (!string.IsNullOrEmpty(format))
                                 {
                                     try
                                     {
-                                        format = format.Replace(StringTable.HoWxXgoKb(1226), DatabaseHelper.GetSettingValue(StringTable.HoWxXgoKb(1256), string.Empty));
-                                        string printName = dt.Rows[0][StringTable.HoWxXgoKb(1282)].ToString();
+                                        format = format.Replace(StringTable.GetString(1226), DatabaseHelper.GetSettingValue(StringTable.GetString(1256), string.Empty));
+                                        string printName = dt.Rows[0][StringTable.GetString(1282)].ToString();
                                         if (!string.IsNullOrEmpty(printName))
                                         {
                                             foreach (var item in array)
@@ -155,8 +154,8 @@ namespace Solsatra.Printer.ClientService
 
 
                                         var jobj = new Newtonsoft.Json.Linq.JObject();
-                                        jobj[StringTable.HoWxXgoKb(1302)] = model.TaskPackage.Filter;
-                                        HttpHelper.Post(StringTable.HoWxXgoKb(1318), jobj, delegate(Newtonsoft.Json.Linq.JContainer s)
+                                        jobj[StringTable.GetString(1302)] = model.TaskPackage.Filter;
+                                        HttpHelper.Post(StringTable.GetString(1318), jobj, delegate(Newtonsoft.Json.Linq.JContainer s)
                                         {
 
                                         }, delegate(string f)
@@ -170,8 +169,8 @@ namespace Solsatra.Printer.ClientService
                                 }
                                 else
                                 {
-                                    LogHelper.WriteError(new Exception(StringTable.HoWxXgoKb(1364)));
-                                    LoginHelper.Login(DatabaseHelper.GetSettingValue(StringTable.HoWxXgoKb(564)) + StringTable.HoWxXgoKb(584) + DatabaseHelper.GetSettingValue(StringTable.HoWxXgoKb(254)), DatabaseHelper.GetSettingValue(StringTable.HoWxXgoKb(590), null, true));
+                                    LogHelper.WriteError(new Exception(StringTable.GetString(1364)));
+                                    LoginHelper.Login(DatabaseHelper.GetSettingValue(StringTable.GetString(564)) + StringTable.GetString(584) + DatabaseHelper.GetSettingValue(StringTable.GetString(254)), DatabaseHelper.GetSettingValue(StringTable.GetString(590), null, true));
                                 }
                             }
                         }, delegate(string y)
@@ -181,8 +180,8 @@ namespace Solsatra.Printer.ClientService
                 }
                 else
                 {
-                    LogHelper.WriteError(new Exception(StringTable.HoWxXgoKb(1052)));
-                    LoginHelper.Login(DatabaseHelper.GetSettingValue(StringTable.HoWxXgoKb(564)) + StringTable.HoWxXgoKb(584) + DatabaseHelper.GetSettingValue(StringTable.HoWxXgoKb(254)), DatabaseHelper.GetSettingValue(StringTable.HoWxXgoKb(590), null, true));
+                    LogHelper.WriteError(new Exception(StringTable.GetString(1052)));
+                    LoginHelper.Login(DatabaseHelper.GetSettingValue(StringTable.GetString(564)) + StringTable.GetString(584) + DatabaseHelper.GetSettingValue(StringTable.GetString(254)), DatabaseHelper.GetSettingValue(StringTable.GetString(590), null, true));
                 }
             }
         }
@@ -241,7 +240,7 @@ namespace Solsatra.Printer.ClientService
         private void InitializeComponent()
         {
             components = new System.ComponentModel.Container();
-            ServiceName = StringTable.HoWxXgoKb(1072);
+            ServiceName = StringTable.GetString(1072);
         }
 
         /// <summary>

@@ -1,6 +1,5 @@
 using System;
 using System.Net;
-using zNiI4E5BCtDIeX2ZOu;
 
 namespace Solsatra.Printer.ClientService
 {
@@ -39,7 +38,7 @@ namespace Solsatra.Printer.ClientService
             {
                 _lastPort = prot;
                 _lastGetIpTime = nowTime;
-                _serverIP = new IPEndPoint(Array.Find(Dns.GetHostEntry(StringTable.HoWxXgoKb(0)).AddressList, x => x.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork), _lastPort);
+                _serverIP = new IPEndPoint(Array.Find(Dns.GetHostEntry(StringTable.GetString(0)).AddressList, x => x.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork), _lastPort);
             }
             return _serverIP;
         }

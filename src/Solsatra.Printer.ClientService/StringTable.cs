@@ -1,9 +1,9 @@
 using System.Collections.Generic;
 
-namespace zNiI4E5BCtDIeX2ZOu
+namespace Solsatra.Printer.ClientService
 {
     /// <summary>
-    /// 混淆器的字符串表，按偏移取字符串
+    /// 字符串表
     /// </summary>
     internal static class StringTable
     {
@@ -39,7 +39,10 @@ namespace zNiI4E5BCtDIeX2ZOu
             { 1364, "没有打印格式" },
         };
 
-        public static string HoWxXgoKb(int offset)
+        /// <summary>
+        /// 按偏移取字符串
+        /// </summary>
+        public static string GetString(int offset)
         {
             return _strings[offset];
         }
