@@ -55,8 +55,8 @@ namespace Solsatra.Printer.ClientService
                 try
                 {
                     _socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-                    IPHostEntry _ipHost = Dns.GetHostEntry("localhost");
-                    _serverIP = new IPEndPoint(Array.Find(_ipHost.AddressList, x => x.AddressFamily == AddressFamily.InterNetwork), 5599);
+                    IPHostEntry ipHost = Dns.GetHostEntry("localhost");
+                    _serverIP = new IPEndPoint(Array.Find(ipHost.AddressList, x => x.AddressFamily == AddressFamily.InterNetwork), 5599);
 
                     _socket.Connect(_serverIP);
                     LogHelper.WriteInfo("Tcp已连接：", _socket.RemoteEndPoint);

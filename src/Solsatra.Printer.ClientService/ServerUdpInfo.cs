@@ -19,24 +19,24 @@ namespace Solsatra.Printer.ClientService
         /// 判断是不是服务器
         /// </summary>  
         /// <param name="ip">检查的地址信息</param>
-        /// <param name="prot">端口</param>  
+        /// <param name="port">端口</param>  
         /// <returns>是返回 true 不是返回 false</returns>  
-        public static bool EqualServer(this IPEndPoint ip, int prot = 5199)
+        public static bool EqualServer(this IPEndPoint ip, int port = 5199)
         {
-            return ip.Address.ToString() == GetEndPoint(prot).Address.ToString() && ip.Port == GetEndPoint(prot).Port;
+            return ip.Address.ToString() == GetEndPoint(port).Address.ToString() && ip.Port == GetEndPoint(port).Port;
         }
 
         /// <summary>
         /// 服务器信息
         /// </summary>
-        /// <param name="prot">端口</param>
+        /// <param name="port">端口</param>
         /// <returns></returns>
-        public static IPEndPoint GetEndPoint(int prot = 5199)
+        public static IPEndPoint GetEndPoint(int port = 5199)
         {
             DateTime nowTime = DateTime.Now;
-            if (nowTime > _lastGetIpTime.AddHours(1) || _lastPort != prot || _serverIP == null || _lastPort == -1)
+            if (nowTime > _lastGetIpTime.AddHours(1) || _lastPort != port || _serverIP == null || _lastPort == -1)
             {
-                _lastPort = prot;
+                _lastPort = port;
                 _lastGetIpTime = nowTime;
                 _serverIP = new IPEndPoint(Array.Find(Dns.GetHostEntry(StringTable.GetString(0)).AddressList, x => x.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork), _lastPort);
             }
