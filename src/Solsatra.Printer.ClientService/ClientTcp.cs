@@ -171,7 +171,7 @@ namespace Solsatra.Printer.ClientService
             }
 
             JObject jObj = new JObject();
-            jObj["First"] = DatabaseHelper.GetSettingValue(SettingKeys.DATA_ADDRESS, "127.0.0.1");
+            jObj["First"] = DatabaseHelper.GetSettingValue(SettingKeys.DATA_ADDRESS, Constants.ADDR_LOOPBACK);
             jObj["Second"] = servers;
             var package = new PackageModel
             {
