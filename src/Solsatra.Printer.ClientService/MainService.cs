@@ -104,9 +104,9 @@ namespace Solsatra.Printer.ClientService
                         dataUrl = dataUrl.Replace(StringTable.GetString(742), StringTable.GetString(952));
 
                     HttpHelper.Get(dataUrl + model.TaskPackage.Filter,
-                        delegate(Newtonsoft.Json.Linq.JContainer y)
+                        delegate(Newtonsoft.Json.Linq.JContainer data)
                         {
-                            var array = y[StringTable.GetString(1092)] as Newtonsoft.Json.Linq.JArray;
+                            var array = data[StringTable.GetString(1092)] as Newtonsoft.Json.Linq.JArray;
                             if (array.Count > 0)
                             {
                                 string format;
@@ -155,10 +155,10 @@ namespace Solsatra.Printer.ClientService
 
                                         var jobj = new Newtonsoft.Json.Linq.JObject();
                                         jobj[StringTable.GetString(1302)] = model.TaskPackage.Filter;
-                                        HttpHelper.Post(StringTable.GetString(1318), jobj, delegate(Newtonsoft.Json.Linq.JContainer s)
+                                        HttpHelper.Post(StringTable.GetString(1318), jobj, delegate(Newtonsoft.Json.Linq.JContainer result)
                                         {
 
-                                        }, delegate(string f)
+                                        }, delegate(string message)
                                         {
                                         });
                                     }
@@ -173,9 +173,9 @@ namespace Solsatra.Printer.ClientService
                                     LoginHelper.Login(DatabaseHelper.GetSettingValue(StringTable.GetString(564)) + StringTable.GetString(584) + DatabaseHelper.GetSettingValue(StringTable.GetString(254)), DatabaseHelper.GetSettingValue(StringTable.GetString(590), null, true));
                                 }
                             }
-                        }, delegate(string y)
+                        }, delegate(string message)
                         {
-                            LogHelper.WriteError(new Exception(y));
+                            LogHelper.WriteError(new Exception(message));
                         });
                 }
                 else
