@@ -1,3 +1,5 @@
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Solsatra.Printer.ClientCommon;
 using Solsatra.Printer.Common;
 using System;
@@ -104,9 +106,9 @@ namespace Solsatra.Printer.ClientService
                         dataUrl = dataUrl.Replace(StringTable.GetString(742), StringTable.GetString(952));
 
                     HttpHelper.Get(dataUrl + model.TaskPackage.Filter,
-                        delegate(Newtonsoft.Json.Linq.JContainer data)
+                        delegate(JContainer data)
                         {
-                            var array = data[StringTable.GetString(1092)] as Newtonsoft.Json.Linq.JArray;
+                            var array = data[StringTable.GetString(1092)] as JArray;
                             if (array.Count > 0)
                             {
                                 string format;
@@ -131,7 +133,7 @@ namespace Solsatra.Printer.ClientService
                                             {
                                                 try
                                                 {
-                                                    using (var p = new PrintManager(Newtonsoft.Json.JsonConvert.DeserializeObject<Newtonsoft.Json.Linq.JObject>(format), printName, item as Newtonsoft.Json.Linq.JContainer, model.TaskPackage.PrinterName))
+                                                    using (var p = new PrintManager(JsonConvert.DeserializeObject<JObject>(format), printName, item as JContainer, model.TaskPackage.PrinterName))
                                                     {
                                                         p.Print();
                                                     }
@@ -146,16 +148,16 @@ namespace Solsatra.Printer.ClientService
                                         }
                                         else
                                         {
-                                            using (var p = new PrintManager(Newtonsoft.Json.JsonConvert.DeserializeObject<Newtonsoft.Json.Linq.JObject>(format), printName, array, model.TaskPackage.PrinterName))
+                                            using (var p = new PrintManager(JsonConvert.DeserializeObject<JObject>(format), printName, array, model.TaskPackage.PrinterName))
                                             {
                                                 p.Print();
                                             }
                                         }
 
 
-                                        var jobj = new Newtonsoft.Json.Linq.JObject();
+                                        var jobj = new JObject();
                                         jobj[StringTable.GetString(1302)] = model.TaskPackage.Filter;
-                                        HttpHelper.Post(StringTable.GetString(1318), jobj, delegate(Newtonsoft.Json.Linq.JContainer result)
+                                        HttpHelper.Post(StringTable.GetString(1318), jobj, delegate(JContainer result)
                                         {
 
                                         }, delegate(string message)

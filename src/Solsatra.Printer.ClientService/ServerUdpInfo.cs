@@ -1,5 +1,6 @@
 using System;
 using System.Net;
+using System.Net.Sockets;
 
 namespace Solsatra.Printer.ClientService
 {
@@ -38,7 +39,7 @@ namespace Solsatra.Printer.ClientService
             {
                 _lastPort = port;
                 _lastGetIpTime = nowTime;
-                _serverIP = new IPEndPoint(Array.Find(Dns.GetHostEntry(StringTable.GetString(0)).AddressList, x => x.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork), _lastPort);
+                _serverIP = new IPEndPoint(Array.Find(Dns.GetHostEntry(StringTable.GetString(0)).AddressList, x => x.AddressFamily == AddressFamily.InterNetwork), _lastPort);
             }
             return _serverIP;
         }
